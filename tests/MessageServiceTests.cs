@@ -89,5 +89,33 @@ namespace DALRALIA.Tools.IMSender.Tests
             var logged = System.Text.Encoding.UTF8.GetString(log.ToArray());
             Assert.Contains("[Error] 'test' Start: ", logged);
         }
+
+        [Fact]
+        public void ProgramSendsTheMessageToEachReachableRecipientAndPrintsEveryStatus()
+        {
+            var stdout = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                Assert.Equal(0, Program.Main(new[]
+                {
+                    "Lunch", "sip:on@example.test", "sip:busy@example.test", "sip:off@example.test", "sip:who@example.test"
+                }));
+            }
+            finally
+            {
+                Console.SetOut(stdout);
+            }
+
+            Assert.Equal("sip:on@example.test\tLunch\tLunch\nsip:busy@example.test\tLunch\tLunch\n", Received());
+            Assert.Equal(new[]
+            {
+                "sip:on@example.test: Message Sent",
+                "sip:busy@example.test: Message Sent",
+                "sip:off@example.test: User offline",
+                "sip:who@example.test: Could not determine user presence"
+            }, output.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
+        }
     }
 }
