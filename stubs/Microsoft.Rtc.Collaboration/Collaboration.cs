@@ -141,7 +141,7 @@ namespace Microsoft.Rtc.Collaboration
         {
             return CompletedResult.Run(() =>
             {
-                if (!platform.Started || !Directory.Exists(StandInServer.Folder))
+                if (!platform.Started)
                 {
                     throw new InvalidOperationException("The platform is not started");
                 }
