@@ -100,7 +100,7 @@ namespace Microsoft.Rtc.Collaboration
 
         public IAsyncResult BeginStartup(AsyncCallback callback, object state)
         {
-            return CompletedResult.Run(() => Started = Directory.Exists(StandInServer.Folder), callback, state);
+            return CompletedResult.Run(() => Started = StandInServer.Folder != null, callback, state);
         }
 
         public void EndStartup(IAsyncResult result)
@@ -173,7 +173,7 @@ namespace Microsoft.Rtc.Collaboration
             Message = message;
         }
 
-        public string Message { get; }
+        internal string Message { get; }
     }
 
     public class InstantMessagingCall

@@ -26,7 +26,7 @@ namespace Microsoft.Rtc.Collaboration.Presence
             PresentityUri = presentityUri;
         }
 
-        public string PresentityUri { get; }
+        internal string PresentityUri { get; }
     }
 
     public class AggregatedPresenceState
