@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using Microsoft.Rtc.Collaboration.Presence;
 
@@ -78,7 +79,7 @@ namespace Microsoft.Rtc.Collaboration
             var failure = ((CompletedResult)result).failure;
             if (failure != null)
             {
-                throw failure;
+                ExceptionDispatchInfo.Capture(failure).Throw();
             }
         }
     }
