@@ -81,10 +81,10 @@ namespace DALRALIA.Tools.IMSender.Tests
         }
 
         [Fact]
-        public void StartLogsAnErrorWhenTheServerCannotBeReached()
+        public void StartLogsAndThrowsWhenTheServerCannotBeReached()
         {
             Environment.SetEnvironmentVariable("UCMA_STANDIN_SERVER", null);
-            service.Start();
+            Assert.Throws<InvalidOperationException>(() => service.Start());
 
             var logged = System.Text.Encoding.UTF8.GetString(log.ToArray());
             Assert.Contains("[Error] 'test' Start: ", logged);

@@ -10,7 +10,8 @@ namespace DALRALIA.Tools.IMSender.Tests
         private class CountingObserver : IObserver<MainFormModel>
         {
             public int Count;
-            public void OnNext(MainFormModel value) { Count++; }
+            public IDisposable Subscription;
+            public void OnNext(MainFormModel value) { Count++; Subscription?.Dispose(); }
             public void OnError(Exception error) { }
             public void OnCompleted() { }
         }
@@ -59,6 +60,20 @@ namespace DALRALIA.Tools.IMSender.Tests
             handle.Dispose();
             model.Status = "Stopped";
             Assert.Equal(1, observer.Count);
+        }
+
+        [Fact]
+        public void ObserverThatUnsubscribesWhileNotifiedLeavesTheOthersNotified()
+        {
+            var leaving = new CountingObserver();
+            var staying = new CountingObserver();
+            leaving.Subscription = model.Subscribe(leaving);
+            model.Subscribe(staying);
+
+            model.Status = "Started";
+            model.Status = "Stopped";
+            Assert.Equal(1, leaving.Count);
+            Assert.Equal(2, staying.Count);
         }
     }
 }

@@ -38,9 +38,7 @@ namespace DALRALIA.Tools.IMSender.Core.Services
         /// </summary>
         public void Start()
         {
-            // Failures are only logged, which leaves userEndpoint and remotePresenceView null;
-            // later SubscribeToPresence or Send calls then fail inside their own catch or with a
-            // NullReferenceException.
+            // Failures are logged and rethrown, so the caller learns that signing in failed.
             try
             {
                 Logger.Debug("Start MessageService");
@@ -52,6 +50,7 @@ namespace DALRALIA.Tools.IMSender.Core.Services
             catch (Exception ex)
             {
                 Logger.Error("Start: " + GetFullException(ex), ex);
+                throw;
             }
         }
 

@@ -22,7 +22,7 @@ namespace DALRALIA.Tools.IMSender.Models
 
         protected void Notify(T obj)
         {
-            foreach (var observer in observers)
+            foreach (var observer in observers.ToList())
             {
                 observer.OnNext(obj);
             }
