@@ -236,11 +236,11 @@ namespace DALRALIA.Tools.IMSender.Core.Services
 
         private class FlowConfigurationRequested
         {
-            Castle.Core.Logging.ILogger logger;
+            ILogger logger;
             string message;
             IEventDispatcher eventDispatcher;
 
-            public FlowConfigurationRequested(Castle.Core.Logging.ILogger logger, IEventDispatcher eventDispatcher, string message)
+            public FlowConfigurationRequested(ILogger logger, IEventDispatcher eventDispatcher, string message)
             {
                 this.logger = logger;
                 this.message = message;

@@ -1,5 +1,4 @@
 using System;
-using DALRALIA.Tools.IMSender.Models;
 
 namespace DALRALIA.Tools.IMSender.Models
 {

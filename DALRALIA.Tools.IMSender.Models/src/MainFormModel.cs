@@ -1,4 +1,3 @@
-using DALRALIA.Tools.IMSender.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
