@@ -34,8 +34,7 @@ namespace DALRALIA.Tools.IMSender.Models
 
         public List<string> GetSelectedMembersSips()
         {
-            List<string> selectedIDs = Members.Where(m => m.Checked).Select(s => s.SIPAddress).ToList<string>();
-            return selectedIDs;
+            return Members.Where(m => m.Checked).Select(s => s.SIPAddress).ToList();
         }
 
         public int MemberCount
